@@ -9,6 +9,8 @@ using UnityEngine;
 
 namespace Arboriculteur
 {
+    internal enum Habitat { OpenSoil, StoneShelter, Soil, Ashlands, Cold }
+
     internal sealed class CropSpec(string source, string boss, GlobalKeys key, Habitat habitat, float spacing,
         int cost, int yield, int firstDays, int regrowDays)
     {
