@@ -1,7 +1,6 @@
 /*
  * Example host: plays the plug-in loader's and the game's part. It loads the plug-in as the loader does, builds a
- * small world of game stand-in objects, lets the scene load its prefabs and runs the player's typed commands,
- * one a line, printing each answer. The places and their coordinates are listed in the README.
+ * small world of game stand-in objects, lets the scene load its prefabs and runs typed commands, one a line.
  */
 using System;
 using System.Globalization;
@@ -43,9 +42,6 @@ namespace Example
         private static readonly Hud Hud;
         private static readonly PieceTable Cultivator;
 
-        /// <summary>
-        /// Runs once per process, as Harmony patches are process-wide.
-        /// </summary>
         static Host()
         {
             foreach (Type type in Assembly.Load("Arboriculteur").GetTypes().Where(t => t.IsDefined(typeof(BepInPlugin))))
@@ -108,9 +104,6 @@ namespace Example
             for (string line; (line = Console.ReadLine()) != null;) Console.WriteLine("> " + line + "\n" + Run(line));
         }
 
-        /// <summary>
-        /// Runs one command, then the pending Starts of what it made, as the next frame would.
-        /// </summary>
         public static string Run(string line)
         {
             string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -181,9 +174,7 @@ namespace Example
                 : MessageHud.instance.m_centerText ?? "nothing placed";
         }
 
-        /// <summary>
-        /// A 12 by 12 roof gives a point up to 6 units below it a cover of 1.
-        /// </summary>
+        // A 12 by 12 roof gives a point up to 6 units below it a cover of 1.
         private static string Roof(Vector3 point, WearNTear.MaterialType material)
         {
             GameObject roof = Box("Roof", point, new Vector3(12f, 0.2f, 12f), "piece");
@@ -249,9 +240,6 @@ namespace Example
             return child;
         }
 
-        /// <summary>
-        /// A scene object whose component is filled before the scene wakes it.
-        /// </summary>
         private static T Inactive<T>() where T : Component
         {
             GameObject holder = new(typeof(T).Name);

@@ -12,9 +12,6 @@ using TMPro;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
-/// <summary>
-/// Keys are the numbers that the plug-in's catalog casts.
-/// </summary>
 public enum GlobalKeys { }
 
 public interface Hoverable
@@ -54,9 +51,6 @@ public class Character : MonoBehaviour
 
 public class Humanoid : Character { }
 
-/// <summary>
-/// The player aims at m_aim and builds with the piece table of the equipped item.
-/// </summary>
 public sealed class Player : Humanoid
 {
     public enum PlacementStatus { Valid, Invalid, NoBuildZone, WrongBiome, NeedDirt }
@@ -267,9 +261,6 @@ public sealed class WearNTear : MonoBehaviour
     public MaterialType m_materialType;
 }
 
-/// <summary>
-/// A location reaches m_radius around its position.
-/// </summary>
 public sealed class Location : MonoBehaviour
 {
     public float m_radius;

@@ -286,9 +286,6 @@ namespace UnityEngine
     {
         public static double timeAsDouble { get; internal set; }
 
-        /// <summary>
-        /// Moves the game clock forward, running pending Starts and due repeating invokes in time order.
-        /// </summary>
         public static void Advance(double seconds) => MonoBehaviour.Run(timeAsDouble + seconds);
     }
 
@@ -296,7 +293,6 @@ namespace UnityEngine
     {
         public float x = x, y = y, z = z;
 
-        public static Vector3 zero => new(0f, 0f, 0f);
         public static Vector3 one => new(1f, 1f, 1f);
         public static Vector3 up => new(0f, 1f, 0f);
         public static Vector3 down => new(0f, -1f, 0f);
@@ -345,8 +341,7 @@ namespace UnityEngine
 
     public struct RaycastHit
     {
-        public Vector3 point, normal;
-        public float distance;
+        public Vector3 normal;
         public Collider collider;
     }
 
@@ -394,9 +389,9 @@ namespace UnityEngine
                 }
 
                 if (axis < 0 || enter > exit) continue;
-                Vector3 normal = Vector3.zero;
+                Vector3 normal = default;
                 normal[axis] = -MathF.Sign(direction[axis]);
-                results[count++] = new RaycastHit { point = origin + direction * enter, normal = normal, distance = enter, collider = box };
+                results[count++] = new RaycastHit { normal = normal, collider = box };
             }
 
             return count;
