@@ -104,7 +104,8 @@ namespace Tests
         [Fact]
         public void MushroomGoneAfterLastPick()
         {
-            Run("key 42", "select Pickable_Mushroom", "aim 0 5000 200", "place", "wait 2.1", "pick 0", "pick 1", "pick 2");
+            Assert.Equal("nothing to pick", Run("key 42", "select Pickable_Mushroom", "aim 0 5000 200", "place", "pick 2"));
+            Run("wait 2.1", "pick 0", "pick 1", "pick 2");
             Assert.Equal("nothing there", Run("hover"));
         }
 
